@@ -410,7 +410,7 @@ namespace SOLRALOR.Basics
                 return 0.0;
             // Too small for a normal double: the hidden bit is added back and the mantissa shifted
             // to form a denormal.
-            if (exp < 0)
+            if (exp <= 0)
             {
                 mant |= 0x10000000000000;
                 mant >>= 1 - exp;
@@ -481,7 +481,7 @@ namespace SOLRALOR.Basics
         /// <summary>
         /// Encoding for the ISO-8859-15 "latin9"
         /// </summary>
-        public static Encoding IsoEncoding = Encoding.GetEncoding("iso-8859-15");
+        public static Encoding IsoEncoding = CodePagesEncodingProvider.Instance.GetEncoding("iso-8859-15");
 
     }
 }

@@ -134,9 +134,9 @@ namespace SOLRALOR.Basics
             bool result = true;
             bool? fRes;
             fRes = null;
-            // The stack is turned into a string once per call, and every string rule is matched
-            // against that single text.
-            string lop = logicalOperationStack.ToString();
+            // The stack is turned into a string once per call, its entries joined with dots as
+            // TempBufferingTraceListener prints them, and every string rule is matched against that text.
+            string lop = string.Join(".", logicalOperationStack.ToArray());
             lock (ruleFilterItems)
             {
                 for (int i = 0; i < this.ruleFilterItems.Count; i++)
