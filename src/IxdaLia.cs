@@ -150,7 +150,8 @@ namespace SOLRALOR.Basics {
                                 }
                             } catch (ThreadInterruptedException intrEx) {
                                 if (interruptedByThisException != null) {
-                                    throw new CatchedAsyncException(intrEx.Message, interruptedByThisException);
+                                    // Taken and cleared, so a later plain Stop is not reported with it again.
+                                    throw new CatchedAsyncException(intrEx.Message, Interlocked.Exchange(ref interruptedByThisException, null));
                                 } else throw;
                             } catch (Exception ex) {
                                 // A ThreadInterruptedException wrapped by a reflective call is

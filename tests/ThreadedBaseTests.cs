@@ -36,6 +36,11 @@ namespace SOLRALOR.Basics.Tests
                 this.interruptWithException(this, new ThreadExceptionEventArgs(exception));
             }
 
+            public Thread Thread
+            {
+                get { return this.thread; }
+            }
+
             public void StartTimer()
             {
                 this.createTimer();
@@ -155,11 +160,22 @@ namespace SOLRALOR.Basics.Tests
             worker.StartEx((sender, e) => { args = e; ended.Set(); });
             Assert.True(SpinWait.SpinUntil(() => worker.Runs == 1, 5000));
             var exception = new IOException("gone");
+            var first = worker.Thread;
             worker.Fail(exception);
 
             Assert.True(ended.Wait(5000));
             Assert.False(args.OnInterruption);
             Assert.Same(exception, args.ExceptionCaught);
+
+            // A later run stopped plainly is an interruption, not the old exception again.
+            first.Join();
+            ended.Reset();
+            worker.StartEx((sender, e) => { args = e; ended.Set(); });
+            Assert.True(SpinWait.SpinUntil(() => worker.Runs == 2, 5000));
+            worker.Stop();
+            Assert.True(ended.Wait(5000));
+            Assert.True(args.OnInterruption);
+            Assert.Null(args.ExceptionCaught);
             ((IDisposable)worker).Dispose();
         }
 
