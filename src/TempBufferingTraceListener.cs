@@ -101,7 +101,7 @@ namespace SOLRALOR.Basics
             }
             // The delegate is copied before the null test so a concurrent unsubscribe cannot make
             // the call hit null; it is invoked outside the buffer lock.
-            var handler = this.m;
+            var handler = this.onInterception;
             if (handler != null)
             {
                 handler(this, message, eventType);
@@ -283,7 +283,7 @@ namespace SOLRALOR.Basics
 
         #region Events
 
-        private TraceListenerInterceptionDelegate m;
+        private TraceListenerInterceptionDelegate onInterception;
 
 
         /// <summary>
@@ -295,22 +295,22 @@ namespace SOLRALOR.Basics
             add
             {
                 TraceListenerInterceptionDelegate oldValue, comparedValue;
-                oldValue = this.m;
+                oldValue = this.onInterception;
                 do
                 {
                     comparedValue = oldValue;
-                    oldValue = Interlocked.CompareExchange(ref this.m, (TraceListenerInterceptionDelegate)Delegate.Combine(comparedValue, value), comparedValue);
+                    oldValue = Interlocked.CompareExchange(ref this.onInterception, (TraceListenerInterceptionDelegate)Delegate.Combine(comparedValue, value), comparedValue);
                 }
                 while (oldValue != comparedValue);
             }
             remove
             {
                 TraceListenerInterceptionDelegate oldValue, comparedValue;
-                oldValue = this.m;
+                oldValue = this.onInterception;
                 do
                 {
                     comparedValue = oldValue;
-                    oldValue = Interlocked.CompareExchange(ref this.m, (TraceListenerInterceptionDelegate)Delegate.Remove(comparedValue, value), comparedValue);
+                    oldValue = Interlocked.CompareExchange(ref this.onInterception, (TraceListenerInterceptionDelegate)Delegate.Remove(comparedValue, value), comparedValue);
                 } while (oldValue != comparedValue);
             }
         }
