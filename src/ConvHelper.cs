@@ -53,7 +53,7 @@ namespace SOLRALOR.Basics
 
         public static bool CompareBytes(byte[] a, int startA, byte[] b, int startB, out int firstUnequalA, out int countUnequal)
         {
-            int i, j, k, maxindex;
+            int i, j, k, indexB;
             // Compares only the overlap of both arrays from their start positions; if the overlap
             // matches the result is true even when lengths differ.
             int aMaxindex = startA + Math.Min(a.Length - startA, b.Length - startB);
@@ -70,10 +70,10 @@ namespace SOLRALOR.Basics
                     countUnequal = 1;
                     // Counts how many consecutive bytes differ after the first mismatch, stopping
                     // at the next equal pair.
-                    maxindex = j + 1;
+                    indexB = j + 1;
                     for (k = i + 1; k < aMaxindex; k++)
                     {
-                        if (a[k] == b[maxindex++])
+                        if (a[k] == b[indexB++])
                         {
                             break;
                         }
@@ -97,7 +97,7 @@ namespace SOLRALOR.Basics
         /// <returns>Low 8 bits of the ushort</returns>
         public static byte LoByteOf(ushort us)
         {
-            return (byte)(us & (ushort)0xFF);
+            return (byte)(us & 0xFF);
         }
 
         /// <summary>
@@ -369,8 +369,8 @@ namespace SOLRALOR.Basics
             sign = (byte)(buff[startIndex + 9] & 0x80);
             short exp;
             exp = (short)(((buff[startIndex + 9] & 0x7f) << 8) | buff[startIndex + 8]);
-            byte mptr;
-            mptr = (byte)(buff[startIndex + 7] & 0x80);
+            byte integerBit;
+            integerBit = (byte)(buff[startIndex + 7] & 0x80);
             long mant;
             mant = (buff[startIndex + 7] & 0x7f);
 
@@ -383,7 +383,7 @@ namespace SOLRALOR.Basics
             if (exp == 0)
                 return 0.0;
             // Unnormalised values with a clear integer bit are not supported.
-            if (mptr == 0)
+            if (integerBit == 0)
                 throw new NotSupportedException();
             if (exp == 0x7fff)
             {
@@ -428,20 +428,20 @@ namespace SOLRALOR.Basics
 
         public static byte[] DoubleToLongDoubleBytes(double value)
         {
-            byte[] mant = BitConverter.GetBytes(value);
+            byte[] valueBytes = BitConverter.GetBytes(value);
             byte sign;
-            sign = (byte)(mant[7] & 0x80);
+            sign = (byte)(valueBytes[7] & 0x80);
             short exp;
-            exp = (short)(((mant[7] & 0x7f) << 4) | ((mant[6] & 0xf0) >> 4));
-            byte mptr;
-            mptr = 0x80;
+            exp = (short)(((valueBytes[7] & 0x7f) << 4) | ((valueBytes[6] & 0xf0) >> 4));
+            byte integerBit;
+            integerBit = 0x80;
             long nMant;
-            nMant = (mant[6] & 0xf);
+            nMant = (valueBytes[6] & 0xf);
 
             for (sbyte i = 5; i >= 0; i--)
             {
                 nMant <<= 8;
-                nMant |= mant[i];
+                nMant |= valueBytes[i];
             }
 
             // Widens the 52 fraction bits to 63 by shifting left by 11; the integer bit is added
@@ -451,7 +451,7 @@ namespace SOLRALOR.Basics
                 exp = 0x7fff;
             else if ((exp == 0) && (nMant == 0))
             {
-                mptr = 0; // Zero
+                integerBit = 0; // Zero
             }
             else
             {
@@ -474,7 +474,7 @@ namespace SOLRALOR.Basics
             BitConverter.GetBytes(nMant).CopyTo(b, 0);
             b[9] = (byte)(sign | (exp >> 8));
             b[8] = (byte)(exp & 0xff);
-            b[7] = (byte)(mptr | b[7]);
+            b[7] = (byte)(integerBit | b[7]);
             return b;
         }
 
