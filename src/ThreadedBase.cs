@@ -125,8 +125,7 @@ namespace SOLRALOR.Basics {
                                         // Be sure no timer is spured around after thread execution terminates
                                         if (timer != null) {
                                             try {
-                                                AutoResetEvent waitHandle = new AutoResetEvent(false);
-                                                try {
+                                                using (AutoResetEvent waitHandle = new AutoResetEvent(false)) {
                                                     // Dispose with a wait handle signals only after
                                                     // every queued callback has finished, so no
                                                     // timedCallback can run once doExecute has returned.
@@ -135,8 +134,6 @@ namespace SOLRALOR.Basics {
                                                     if (timer.Dispose(waitHandle)) {
                                                         waitHandle.WaitOne();
                                                     }
-                                                } finally {
-                                                    if (waitHandle != null) ((IDisposable)waitHandle).Dispose();
                                                 }
                                             } finally {
                                                 // Cleared even if disposal throws, so createTimer
